@@ -231,7 +231,7 @@ public sealed class SurfaceEnvironmentTests : IDisposable
         Assert.Equal(("given", "given"), (given.Tenant, given.Secrets.Tenant));
         Assert.Equal(("resolved", "resolved"), (resolved.Tenant, resolved.Secrets.Tenant));
         Assert.Equal(("default", "default"), (fallback.Tenant, fallback.Secrets.Tenant));
-        Assert.Contains(_logs.Entries, entry => entry.Level == LogLevel.Warning && entry.Message.Contains("Tenant resolver"));
+        Assert.Contains(_logs.Warnings, message => message.Contains("Tenant resolver"));
     }
 
     [Fact]
